@@ -238,6 +238,7 @@ namespace GameLauncher.Models.Patcher
                 }
 
                 status?.Invoke("Restarting launcher...");
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(newPath, File.GetUnixFileMode(exe));
                 // The order matters: the running EXE is moved aside first, then the verified
                 // download takes its name. Overwrite is true so a stale .old from an earlier run
                 // cannot block the move. If the second move fails, the old file is moved back
